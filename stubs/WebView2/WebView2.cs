@@ -302,8 +302,9 @@ namespace Microsoft.Web.WebView2.Core
             foreach (Match anchor in AnchorTag.Matches(html))
             {
                 string attributes = anchor.Groups[1].Value;
+                string href = Attribute(attributes, "href");
                 Uri target;
-                if (!Uri.TryCreate(new Uri(Source), Attribute(attributes, "href") ?? "", out target)) continue;
+                if (href == null || !Uri.TryCreate(new Uri(Source), href, out target)) continue;
                 var link = new LinkLabel { Text = WebUtility.HtmlDecode(Regex.Replace(anchor.Groups[2].Value, "<[^>]*>", "").Trim()), AutoSize = true, ContextMenuStrip = _page.ContextMenuStrip };
                 link.LinkClicked += (s, e) => Click(target.AbsoluteUri, Attribute(attributes, "target"), Attribute(attributes, "download"));
                 _page.Controls.Add(link);
@@ -319,7 +320,7 @@ namespace Microsoft.Web.WebView2.Core
         // The attribute's value, "" when it has none, null when it is absent.
         private static string Attribute(string attributes, string name)
         {
-            Match match = Regex.Match(attributes, "\\b" + name + "(?:\\s*=\\s*\"([^\"]*)\")?", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(attributes, "(?:^|\\s)" + name + "(?:\\s*=\\s*\"([^\"]*)\")?(?=\\s|/|$)", RegexOptions.IgnoreCase);
             return match.Success ? match.Groups[1].Value : null;
         }
 
