@@ -406,6 +406,9 @@ namespace AgentDemoDesk.Forms
 
         public void Reload()
         {
+            // Without a core the browser was never created, so a retry creates it again. The error
+            // screen stays until a page loads or shows the new failure.
+            if (_core == null) { if (webView != null) webView.Dispose(); InitializeWebView(); return; }
             // Hidden first. If the reload fails, NavigationCompleted shows the error screen again.
             HideOverlay();
             try { if (_core != null) _core.Reload(); }
@@ -451,7 +454,7 @@ namespace AgentDemoDesk.Forms
                     _core.CookieManager.DeleteAllCookies();
                 }
             }
-            catch (Exception ex) { Toast("清除失败：" + ex.Message, "error"); }
+            catch (Exception ex) { Toast("清除失败：" + ex.Message, "error"); return; }
             Toast("已清除本站登录状态");
             Navigate(_config.BaseUrl);
         }

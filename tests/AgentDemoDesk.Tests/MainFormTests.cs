@@ -211,8 +211,14 @@ public class MainFormTests : IDisposable
 
         // A user-data folder that cannot be created stops the browser from being created.
         _form.Dispose();
-        Open(",\"userDataFolder\":\"" + ConfigPath + "/profile\"");
+        File.WriteAllText(_dir + "/file", "");
+        Open(",\"userDataFolder\":\"" + _dir + "/file/profile\"");
         Assert.Contains("WebView2 初始化失败", OverlayText);
+        // Once the folder can be made, a retry creates the browser and loads the page.
+        File.Delete(_dir + "/file");
+        OverlayButton("重试").PerformClick();
+        WaitFor(() => _form.Text == "工作台");
+        Assert.False(Overlay.Visible);
     }
 
     [Fact]
