@@ -350,7 +350,6 @@ namespace AgentDemoDesk.Forms
             string suggested = "";
             // Only the file name is kept from the suggested path. The dialog supplies the folder.
             try { suggested = Path.GetFileName(e.ResultFilePath); } catch { }
-            string savePath;
             using (SaveFileDialog dlg = new SaveFileDialog())
             {
                 dlg.Title = "保存下载文件";
@@ -369,8 +368,7 @@ namespace AgentDemoDesk.Forms
                 e.Handled = true;
             }
 
-            savePath = e.ResultFilePath;
-            Toast("开始下载 " + Path.GetFileName(savePath) + " …");
+            Toast("开始下载 " + Path.GetFileName(e.ResultFilePath) + " …");
             var operation = e.DownloadOperation;
             // StateChanged can fire several times. Only the two terminal states produce a toast.
             // BeginInvoke throws once the form is gone, and the catch absorbs that.
@@ -411,7 +409,7 @@ namespace AgentDemoDesk.Forms
             if (_core == null) { if (webView != null) webView.Dispose(); InitializeWebView(); return; }
             // Hidden first. If the reload fails, NavigationCompleted shows the error screen again.
             HideOverlay();
-            try { if (_core != null) _core.Reload(); }
+            try { _core.Reload(); }
             catch (Exception ex) { Toast("刷新失败：" + ex.Message, "error"); }
         }
 
